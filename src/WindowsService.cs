@@ -30,7 +30,6 @@ namespace TimeSync
         private string TimeServer9;
 
         private string TimeServer10;
-        private NTPClient UpdateTime;
         System.Timers.Timer tmrUpdateTime;
         MyConfig config;
 
@@ -243,16 +242,15 @@ namespace TimeSync
         /// <summary>
         /// Tries servers 1 to 10 in order, stopping at the first whose constructor and
         /// Connect(true) both finish without throwing; every exception, including one from a null
-        /// server name, just moves on to the next slot. If all ten fail, nothing is logged and the
+        /// server name, just moves on to the next slot. If all ten fail, an error is logged and the
         /// clock is left unchanged.
         /// </summary>
         private void RunUpdateTime()
         {
+            // Each call has its own client, so a tick during a slow start-up sync cannot replace it.
+            NTPClient UpdateTime;
             try
             {
-                // UpdateTime is shared between the start-up thread and timer callbacks, so a tick
-                // during a slow start-up sync replaces the client instance the other call is
-                // using.
                 UpdateTime = new NTPClient(TimeServer1);
                 UpdateTime.Connect(true);
             }
@@ -321,6 +319,7 @@ namespace TimeSync
                                                 }
                                                 catch
                                                 {
+                                                    this.EventLog.WriteEntry("No time server answered; the clock was not set.", EventLogEntryType.Error);
                                                 }
 
                                             }
