@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using System.Timers;
 using System.Threading;
-using TimeSync;
 
 
 namespace TimeSync
