@@ -58,13 +58,13 @@ namespace TimeSync
             tmrUpdateTime.Elapsed += new ElapsedEventHandler(this.tmrUpdateTime_Elapsed);
             // MyConfig.Get returns the literal "notexist" for a missing key, so each lookup is
             // compared against that string rather than null.
-            string time1 = config.Get("Time");
-            if (time1 != "notexist")
+            string time = config.Get("Time");
+            if (time != "notexist")
             {
                 // The config value counts minutes: 60000 ms per minute, so a value of 5 gives an
                 // interval of 300000 ms. If "Time" is absent the timer stays disabled and only the
                 // start-up sync runs.
-                tmrUpdateTime.Interval = 60000 * ulong.Parse(time1);
+                tmrUpdateTime.Interval = 60000 * ulong.Parse(time);
                 tmrUpdateTime.Enabled = true;
             }
             string timeserver1 = config.Get("TimeServer1");
