@@ -160,8 +160,7 @@ namespace TimeSync
             base.OnStart(args);
             // The first sync runs on its own thread so OnStart returns quickly and the service
             // control manager does not time out waiting for start.
-            Thread thrTemp = new Thread(new ThreadStart(TimeTask));
-            thrTemp.Start();
+            new Thread(new ThreadStart(TimeTask)).Start();
         }
 
         /// <summary>
