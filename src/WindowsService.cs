@@ -245,7 +245,6 @@ namespace TimeSync
         /// </summary>
         private void RunUpdateTime()
         {
-            // Each call has its own client, so a tick during a slow start-up sync cannot replace it.
             NTPClient UpdateTime;
             try
             {
